@@ -76,6 +76,10 @@ public sealed class AppSettings
     public string HotkeyKey { get; set; } = "Space";
     public bool CheckUpdatesOnStartup { get; set; } = true;
     public DateTime? LastUpdateCheckUtc { get; set; }
+    public bool TrackAppUsage { get; set; } = true;
+    public Dictionary<string, DisplayLayoutProfile> DisplayLayouts { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+    public AppSettings ShallowCopy() => (AppSettings)MemberwiseClone();
 }
 
 public sealed class OrbDisplayPosition
@@ -84,4 +88,14 @@ public sealed class OrbDisplayPosition
     public double TopRatio { get; set; } = .5;
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public DockEdge DockEdge { get; set; } = DockEdge.Right;
+}
+
+public sealed class DisplayLayoutProfile
+{
+    public double OrbSize { get; set; } = 72;
+    public double LauncherIconSize { get; set; } = 88;
+    public double LauncherLabelSize { get; set; } = 14;
+    public double LauncherSpacing { get; set; } = 24;
+    public int LauncherColumns { get; set; }
+    public double LauncherContentWidthPercent { get; set; } = 90;
 }

@@ -175,3 +175,12 @@ public sealed class TrayMenu : ContextMenu
         return string.Join("+", parts);
     }
 }
+
+/// <summary>
+/// The command a quick-menu item asked for, with the item's check state after the click.
+/// </summary>
+public sealed class TrayMenuCommandEventArgs(TrayMenuCommand command, bool isChecked) : EventArgs
+{
+    public TrayMenuCommand Command { get; } = command;
+    public bool IsChecked { get; } = isChecked;
+}

@@ -585,3 +585,15 @@ public sealed class UpdateDownloader
             value.Value.TotalMilliseconds)));
     }
 }
+
+/// <summary>
+/// Retry and timeout limits for UpdateDownloader; the defaults lie inside the ranges its
+/// constructor accepts.
+/// </summary>
+public sealed class UpdateDownloadOptions
+{
+    public int MaxAttempts { get; set; } = 5;
+    public TimeSpan HeaderTimeout { get; set; } = TimeSpan.FromSeconds(30);
+    public TimeSpan ReadTimeout { get; set; } = TimeSpan.FromSeconds(30);
+    public TimeSpan RetryDelay { get; set; } = TimeSpan.FromSeconds(1);
+}
