@@ -415,6 +415,7 @@ public partial class App : Application
             SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
             RebuildOrbs();
             CreateTray();
+            _ = Task.Run(AppSearchService.WarmUp);
             Dispatcher.BeginInvoke(
                 () => UpdateInstaller.AcknowledgeStartup(e.Args),
                 DispatcherPriority.Background);
