@@ -299,6 +299,7 @@ public sealed class BackupService
         {
             if (!DisplayPreferences.IsDisplayIdValid(pair.Key) || pair.Value is null || !ValidRatio(pair.Value.LeftRatio) || !ValidRatio(pair.Value.TopRatio) || !Enum.IsDefined(typeof(DockEdge), pair.Value.DockEdge)) throw Invalid("显示器位置记录无效。");
         }
+        if (settings.DisplayLayouts is null || settings.DisplayLayouts.Count > DisplayPreferences.MaxRememberedDisplays || settings.DisplayLayouts.Any(pair => !DisplayPreferences.IsDisplayIdValid(pair.Key) || !DisplayPreferences.IsProfileValid(pair.Value))) throw Invalid("显示器布局记录无效。");
         CheckString(data.LastImportMessage, 32768);
     }
 
