@@ -182,29 +182,12 @@ public sealed class MiniLauncherWindow : Window
         return caption;
     }
 
+    // The launcher's GlassButton, drawn in the panel's text colour instead of the launcher's.
     private static Style CreateButtonStyle()
     {
-        var surface = new FrameworkElementFactory(typeof(Border)) { Name = "Surface" };
-        surface.SetValue(Border.BackgroundProperty, Brushes.Transparent);
-        surface.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
-        surface.SetResourceReference(Border.CornerRadiusProperty, "Theme.ControlRadius");
-        var content = new FrameworkElementFactory(typeof(ContentPresenter));
-        content.SetValue(FrameworkElement.HorizontalAlignmentProperty, new TemplateBindingExtension(Control.HorizontalContentAlignmentProperty));
-        content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        surface.AppendChild(content);
-        var template = new ControlTemplate(typeof(Button)) { VisualTree = surface };
-
-        var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-        hover.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("Theme.Hover"), "Surface"));
-        template.Triggers.Add(hover);
-        var pressed = new Trigger { Property = ButtonBase.IsPressedProperty, Value = true };
-        pressed.Setters.Add(new Setter(UIElement.OpacityProperty, 0.75, "Surface"));
-        template.Triggers.Add(pressed);
-
-        var style = new Style(typeof(Button));
+        var style = new Style(typeof(Button), (Style)Application.Current.FindResource("GlassButton"));
         style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("Theme.Text")));
         style.Setters.Add(new Setter(FrameworkElement.CursorProperty, Cursors.Hand));
-        style.Setters.Add(new Setter(Control.TemplateProperty, template));
         return style;
     }
 }
