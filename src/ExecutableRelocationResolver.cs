@@ -36,17 +36,21 @@ internal static class ExecutableRelocationResolver
 
                 foreach (string subKeyName in root.GetSubKeyNames())
                 {
-                    using var entry = root.OpenSubKey(subKeyName);
-                    if (entry == null) continue;
-
-                    string entryName = entry.GetValue("DisplayName")?.ToString() ?? "";
-                    if (!LooksLikeSameApplication(displayName, entryName, missingTarget, subKeyName)) continue;
-
-                    foreach (string installationDirectory in InstallationDirectories(entry))
+                    try
                     {
-                        string candidate = Path.Combine(installationDirectory, executableName);
-                        if (File.Exists(candidate)) return candidate;
+                        using var entry = root.OpenSubKey(subKeyName);
+                        if (entry == null) continue;
+
+                        string entryName = entry.GetValue("DisplayName")?.ToString() ?? "";
+                        if (!LooksLikeSameApplication(displayName, entryName, missingTarget, subKeyName)) continue;
+
+                        foreach (string installationDirectory in InstallationDirectories(entry))
+                        {
+                            string candidate = Path.Combine(installationDirectory, executableName);
+                            if (File.Exists(candidate)) return candidate;
+                        }
                     }
+                    catch { }
                 }
             }
             catch { }

@@ -42,6 +42,7 @@ public static class LauncherIconCache
 
     public static void Invalidate(string? path)
     {
+        if (string.IsNullOrWhiteSpace(path)) return;
         lock (Images) Images.Remove(path);
     }
     public static void Clear()

@@ -1321,6 +1321,7 @@ public partial class LauncherWindow
         {
             _repository.Data.Items.Remove(cell.Item);
             LauncherIconCache.Invalidate(cell.Item.IconPath);
+            CleanupEmptyFolder(cell.Item.FolderId);
         }
         if (cell.Folder is not null)
         {

@@ -365,7 +365,9 @@ public sealed class UpdateDownloader
         // Ranges must apply to the exact bytes whose SHA-256 is verified.
         // Tooling may add Accept-Encoding after this client is created, so the
         // downloader also refuses any encoded content.
-        if (handler is HttpClientHandler client)
+        // A handler that has sent a request refuses every property change, so one that
+        // already has redirects off is left untouched.
+        if (handler is HttpClientHandler { AllowAutoRedirect: true } client)
         {
             client.AllowAutoRedirect = false;
         }

@@ -83,6 +83,19 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
+    public async Task DownloaderGivenAnHttpClientHandlerServesASecondDownload()
+    {
+        var package = (await UpdateService.CheckAsync()).Package!;
+        using var handler = new HttpClientHandler();
+        var downloader = new UpdateDownloader(Path.Combine(_dir, "download"), handler);
+        await downloader.DownloadAsync(package);
+
+        var archive = await downloader.DownloadAsync(package);
+
+        Assert.Equal(_archive, File.ReadAllBytes(archive));
+    }
+
+    [Fact]
     public async Task DownloadRefusesAPackageWhoseHashDoesNotMatch()
     {
         var package = (await UpdateService.CheckAsync()).Package!;
