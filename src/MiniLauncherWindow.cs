@@ -123,7 +123,7 @@ public sealed class MiniLauncherWindow : Window
             ? new Image { Source = icon }
             : new TextBlock
             {
-                Text = string.IsNullOrWhiteSpace(item.Name) ? "•" : item.Name[..1].ToUpperInvariant(),
+                Text = new LauncherCell { Item = item }.Initial,
                 FontSize = 16,
                 FontWeight = FontWeights.SemiBold,
                 TextAlignment = TextAlignment.Center,
