@@ -208,7 +208,7 @@ public partial class App : Application
     {
         var active = IsQuickMenuOpen || _miniLauncher != null || _orbs.Any(x => x.IsLauncherOpen);
         foreach (var orb in _orbs.ToArray())
-            orb.SetQuickMenuOpen(active);
+            orb.SetSurfaceOpen(active);
         UpdateIdleResourceRelease(active);
     }
 
@@ -477,14 +477,14 @@ public partial class App : Application
         // returned.
         _trayMenu.CommandRequested += (_, e) => Dispatcher.BeginInvoke(() => ExecuteTrayCommand(e));
         _trayMenu.Closed += OnQuickMenuClosed;
-        var transferMenu = new Forms.ContextMenuStrip();
-        transferMenu.Items.Add("AppSphere");
-        transferMenu.Opening += (_, e) =>
+        var trayStrip = new Forms.ContextMenuStrip();
+        trayStrip.Items.Add("AppSphere");
+        trayStrip.Opening += (_, e) =>
         {
             e.Cancel = true;
             Dispatcher.BeginInvoke(ShowQuickMenu);
         };
-        _tray.ContextMenuStrip = transferMenu;
+        _tray.ContextMenuStrip = trayStrip;
         // Double-click goes straight to the launcher under the pointer unless a transfer is
         // running.
         _tray.DoubleClick += (_, _) => Dispatcher.Invoke(() =>
@@ -808,7 +808,7 @@ public partial class App : Application
         if (_checkingForUpdates)
         {
             if (userInitiated)
-                WithModalOperation(() => ShowUpdateOwnerUnavailableMessage(owner));
+                WithModalOperation(() => ShowUpdateCheckInProgressMessage(owner));
             return;
         }
         _checkingForUpdates = true;
@@ -861,7 +861,7 @@ public partial class App : Application
         return _orb?.IsVisible == true && NativeMethods.CanInteract(_orb) ? _orb : null;
     }
 
-    private MessageBoxResult ShowUpdateOwnerUnavailableMessage(Window? owner)
+    private MessageBoxResult ShowUpdateCheckInProgressMessage(Window? owner)
     {
         return MessageBox.Show(ResolveUpdateOwner(owner), "正在检查更新，请稍候。",
             "AppSphere OTA", MessageBoxButton.OK, MessageBoxImage.Information);

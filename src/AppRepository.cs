@@ -179,15 +179,15 @@ public sealed class AppRepository
             if (source.Count == 0) return false;
 
             var entry = source[^1];
-            var text = redo ? entry.After : entry.Before;
-            var snapshot = JsonSerializer.Deserialize<LayoutSnapshot>(text, JsonOptions)!;
+            var layoutJson = redo ? entry.After : entry.Before;
+            var snapshot = JsonSerializer.Deserialize<LayoutSnapshot>(layoutJson, JsonOptions)!;
             var next = JsonSerializer.Deserialize<AppData>(JsonSerializer.Serialize(Data, JsonOptions), JsonOptions)!;
             next.Pages = snapshot.Pages;
             next.Items = snapshot.Items;
             next.Folders = snapshot.Folders;
             WriteData(next);
             Data = next;
-            _savedLayout = text;
+            _savedLayout = layoutJson;
             source.RemoveAt(source.Count - 1);
             target.Add(entry);
         }

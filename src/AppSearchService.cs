@@ -336,16 +336,16 @@ public static class AppSearchService
             int code = char.ConvertToUtf32(normalized, i); int width = code > 0xffff ? 2 : 1;
             // Characters without a reading become a single token of themselves, so "音乐player"
             // yields FullPinyin "yinyueplayer" and Initials "yyplayer".
-            if (code >= 0x3000 && Pinyin.Value.TryGetValue(code, out var key)) { readings.Add(key); hasPinyin = true; }
+            if (code >= 0x3000 && Pinyin.Value.TryGetValue(code, out var codeReadings)) { readings.Add(codeReadings); hasPinyin = true; }
             else readings.Add(new[] { normalized.Substring(i, width) });
             i += width;
         }
         if (!hasPinyin) return new SearchTerm(normalized, normalized, normalized, Array.Empty<string[]>(), Array.Empty<string[]>(), false);
-        var array = readings.ToArray();
+        var tokens = readings.ToArray();
         // Each token's initials are the distinct first letters of its readings, so a character
         // read as "chong" or "zhong" gets ["c", "z"].
-        var initialReadings = array.Select(x => x.Select(r => r[..1]).Distinct(StringComparer.Ordinal).ToArray()).ToArray();
-        return new SearchTerm(normalized, string.Concat(array.Select(x => x[0])), string.Concat(initialReadings.Select(x => x[0])), array, initialReadings, true);
+        var initialReadings = tokens.Select(x => x.Select(r => r[..1]).Distinct(StringComparer.Ordinal).ToArray()).ToArray();
+        return new SearchTerm(normalized, string.Concat(tokens.Select(x => x[0])), string.Concat(initialReadings.Select(x => x[0])), tokens, initialReadings, true);
     }
 
     /// <summary>

@@ -174,10 +174,10 @@ public sealed class BackupService
 
     private static ValidatedBackup ReadAndValidate(string path)
     {
-        using var access = new FileStream(Path.GetFullPath(path), FileMode.Open, FileAccess.Read, FileShare.Read);
-        if (access.Length > MaxArchiveBytes) throw Invalid("备份文件超过 512 MB 大小限制。");
-        var rawEntryCount = PreflightZip(access);
-        using var archive = new ZipArchive(access, ZipArchiveMode.Read, true);
+        using var stream = new FileStream(Path.GetFullPath(path), FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (stream.Length > MaxArchiveBytes) throw Invalid("备份文件超过 512 MB 大小限制。");
+        var rawEntryCount = PreflightZip(stream);
+        using var archive = new ZipArchive(stream, ZipArchiveMode.Read, true);
         if (archive.Entries.Count != rawEntryCount || archive.Entries.Count < 2 || archive.Entries.Count > MaxEntries) throw Invalid("备份内文件数量无效。");
         var names = new Dictionary<string, ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
         long expanded = 0;
@@ -287,14 +287,14 @@ public sealed class BackupService
         {
             throw Invalid("屏幕与布局尺寸设置超出支持范围。");
         }
-        if (settings.SelectedDisplayIds is null || settings.SelectedDisplayIds.Count > 32 ||
+        if (settings.SelectedDisplayIds is null || settings.SelectedDisplayIds.Count > DisplayPreferences.MaxSelectedDisplays ||
             settings.SelectedDisplayIds.Any(id => !DisplayPreferences.IsDisplayIdValid(id)) ||
             settings.SelectedDisplayIds.Distinct(StringComparer.OrdinalIgnoreCase).Count() != settings.SelectedDisplayIds.Count ||
             (settings.UseSelectedDisplays && settings.SelectedDisplayIds.Count == 0))
         {
             throw Invalid("显示器选择列表无效。");
         }
-        if (settings.DisplayPositions is null || settings.DisplayPositions.Count > 128 || settings.DisplayPositions.Keys.Distinct(StringComparer.OrdinalIgnoreCase).Count() != settings.DisplayPositions.Count) throw Invalid("显示器位置记录无效。");
+        if (settings.DisplayPositions is null || settings.DisplayPositions.Count > DisplayPreferences.MaxRememberedDisplays || settings.DisplayPositions.Keys.Distinct(StringComparer.OrdinalIgnoreCase).Count() != settings.DisplayPositions.Count) throw Invalid("显示器位置记录无效。");
         foreach (var pair in settings.DisplayPositions)
         {
             if (!DisplayPreferences.IsDisplayIdValid(pair.Key) || pair.Value is null || !ValidRatio(pair.Value.LeftRatio) || !ValidRatio(pair.Value.TopRatio) || !Enum.IsDefined(typeof(DockEdge), pair.Value.DockEdge)) throw Invalid("显示器位置记录无效。");
@@ -428,12 +428,12 @@ public sealed class BackupService
         {
             if (buffer[offset] != 0x50 || buffer[offset + 1] != 0x4B || buffer[offset + 2] != 0x05 || buffer[offset + 3] != 0x06 || offset + 22 + Little16(buffer, offset + 20) != search) continue;
             var disk = Little16(buffer, offset + 4);
-            var first = Little16(buffer, offset + 6);
+            var directoryDisk = Little16(buffer, offset + 6);
             var diskEntries = Little16(buffer, offset + 8);
             var total = Little16(buffer, offset + 10);
             var directorySize = Little32(buffer, offset + 12);
             var directoryOffset = Little32(buffer, offset + 16);
-            if (disk != 0 || first != 0 || diskEntries != total || total < 2 || total > MaxEntries || directorySize > 8 * 1024 * 1024 || directoryOffset == uint.MaxValue || (long)directoryOffset + directorySize != input.Length - search + offset) throw Invalid("备份 ZIP 的目录、分卷或文件数量不受支持。");
+            if (disk != 0 || directoryDisk != 0 || diskEntries != total || total < 2 || total > MaxEntries || directorySize > 8 * 1024 * 1024 || directoryOffset == uint.MaxValue || (long)directoryOffset + directorySize != input.Length - search + offset) throw Invalid("备份 ZIP 的目录、分卷或文件数量不受支持。");
             input.Position = 0;
             return total;
         }
@@ -467,9 +467,9 @@ public sealed class BackupService
 
     private static void EnsureNoReparsePoints(string path)
     {
-        for (var item = Path.GetFullPath(path); !string.IsNullOrEmpty(item); item = Path.GetDirectoryName(item))
+        for (var current = Path.GetFullPath(path); !string.IsNullOrEmpty(current); current = Path.GetDirectoryName(current))
         {
-            if ((File.Exists(item) || Directory.Exists(item)) && (File.GetAttributes(item) & FileAttributes.ReparsePoint) != 0)
+            if ((File.Exists(current) || Directory.Exists(current)) && (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
                 throw Invalid("备份与恢复不能通过符号链接或目录联接访问资产。");
         }
     }
@@ -483,7 +483,7 @@ public sealed class BackupService
             var looksLocal = item.Target.Length >= 3 && char.IsLetter(item.Target[0]) && item.Target[1] == ':' && (item.Target[2] == '\\' || item.Target[2] == '/');
             if (looksLocal)
             {
-                try { var drive = new DriveInfo(Path.GetPathRoot(item.Target)!).DriveType; looksLocal = drive is not DriveType.Network and not DriveType.Unknown and not DriveType.NoRootDirectory; }
+                try { var driveType = new DriveInfo(Path.GetPathRoot(item.Target)!).DriveType; looksLocal = driveType is not DriveType.Network and not DriveType.Unknown and not DriveType.NoRootDirectory; }
                 catch { looksLocal = false; }
             }
             if (looksLocal && (item.Kind == LauncherItemKind.Folder ? Directory.Exists(item.Target) : File.Exists(item.Target))) continue;

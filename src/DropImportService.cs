@@ -34,7 +34,7 @@ public sealed class PreparedDrop
     /// Set once the batch is committed or discarded; Commit then refuses to run again and Discard
     /// does nothing.
     /// </summary>
-    internal bool Committed { get; set; }
+    internal bool Handled { get; set; }
 }
 
 public sealed class DropImportResult
@@ -161,7 +161,7 @@ public sealed class DropImportService
 
     public DropImportResult Commit(PreparedDrop prepared)
     {
-        if (prepared.Committed) throw new InvalidOperationException("这批项目已经处理过。");
+        if (prepared.Handled) throw new InvalidOperationException("这批项目已经处理过。");
         int added = 0, duplicate = 0;
         lock (_repository.SyncRoot) {
             // The page list is copied so that the catch block can restore it.
@@ -189,8 +189,8 @@ public sealed class DropImportService
                     _repository.Data.Items.Add(candidate); addedIds.Add(candidate.Id); added++;
                 }
                 if (added > 0) _repository.Save();
-                // If an exception occurs, Committed stays false, so Discard can still clean up.
-                prepared.Committed = true;
+                // If an exception occurs, Handled stays false, so Discard can still clean up.
+                prepared.Handled = true;
             }
             catch {
                 _repository.Data.Items.RemoveAll(x => addedIds.Contains(x.Id));
@@ -206,9 +206,9 @@ public sealed class DropImportService
 
     public void Discard(PreparedDrop prepared)
     {
-        if (prepared.Committed) return;
+        if (prepared.Handled) return;
         CleanupUnusedAssets(prepared);
-        prepared.Committed = true;
+        prepared.Handled = true;
     }
 
     private void CleanupUnusedAssets(PreparedDrop prepared)

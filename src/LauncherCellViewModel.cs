@@ -75,27 +75,27 @@ public sealed class LauncherLayoutMetrics
         height = Finite(height, 800, 200, 12000);
         var percent = Finite(settings.LauncherContentWidthPercent, 90, 60, 100);
         var iconSize = Finite(settings.LauncherIconSize, 88, 48, 128);
-        var label = Finite(settings.LauncherLabelSize, 14, 11, 22);
+        var labelSize = Finite(settings.LauncherLabelSize, 14, 11, 22);
         var spacing = Finite(settings.LauncherSpacing, 24, 8, 48);
         var rail = width < 600 ? 30 : 44;
         var content = Math.Min(width - 24, width * percent / 100);
-        var minimumContent = Math.Max(32, content - rail * 2 - 24);
-        iconSize = Math.Min(iconSize, Math.Max(16, minimumContent - spacing - 14));
-        var estimatedCell = Math.Min(Math.Max(iconSize + 14, label * 8 + 14) + spacing, minimumContent);
-        var maximumColumns = Math.Max(1, Math.Min(10, (int)Math.Floor(minimumContent / estimatedCell)));
+        var availableGridWidth = Math.Max(32, content - rail * 2 - 24);
+        iconSize = Math.Min(iconSize, Math.Max(16, availableGridWidth - spacing - 14));
+        var cellWidth = Math.Min(Math.Max(iconSize + 14, labelSize * 8 + 14) + spacing, availableGridWidth);
+        var maximumColumns = Math.Max(1, Math.Min(10, (int)Math.Floor(availableGridWidth / cellWidth)));
         var columns = settings.LauncherColumns == 0
             ? maximumColumns
             : Math.Min(maximumColumns, Math.Max(1, Math.Min(10, settings.LauncherColumns)));
-        var gridWidth = estimatedCell * columns;
-        var labelLineHeight = Math.Ceiling(label * 1.45);
+        var gridWidth = cellWidth * columns;
+        var labelLineHeight = Math.Ceiling(labelSize * 1.45);
         var gap = Math.Max(6, Math.Min(12, spacing / 3));
         var cardHeight = iconSize + gap + labelLineHeight * 2 + 14;
         return new LauncherLayoutMetrics
         {
             ContentWidth = content, RailWidth = rail, GridWidth = gridWidth,
-            CellWidth = estimatedCell, CardHeight = cardHeight,
+            CellWidth = cellWidth, CardHeight = cardHeight,
             CellHeight = cardHeight + spacing,
-            IconSize = iconSize, LabelSize = label, Spacing = spacing,
+            IconSize = iconSize, LabelSize = labelSize, Spacing = spacing,
             LabelLineHeight = labelLineHeight, IconLabelGap = gap, Columns = columns,
             HeaderHeight = height < 500 ? 76 : 96, FooterHeight = height < 500 ? 72 : 84
         };

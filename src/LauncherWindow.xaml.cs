@@ -1203,9 +1203,9 @@ public partial class LauncherWindow
             menu.Items.Add(changeTarget);
         }
         menu.Items.Add(new Separator());
-        var remove2 = new MenuItem { Header = "从启动台移除" };
-        remove2.Click += (_, _) => Remove(cell);
-        menu.Items.Add(remove2);
+        var removeFromLauncher = new MenuItem { Header = "从启动台移除" };
+        removeFromLauncher.Click += (_, _) => Remove(cell);
+        menu.Items.Add(removeFromLauncher);
         menu.IsOpen = true;
     }
 

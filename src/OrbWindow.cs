@@ -258,7 +258,7 @@ public sealed class OrbWindow : Window
         Cursor = suspended ? (transfer ? Cursors.Wait : Cursors.No) : Cursors.Hand;
     }
 
-    public void SetQuickMenuOpen(bool open)
+    public void SetSurfaceOpen(bool open)
     {
         _surfaceOpen = open;
         _ring.Visibility = open ? Visibility.Visible : Visibility.Hidden;

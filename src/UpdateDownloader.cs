@@ -146,18 +146,18 @@ public sealed class UpdateDownloader
                     progress?.Report(Percent(offset, size));
                     using var response = await GetHeadersAsync(client, uri, offset, cancellationToken)
                         .ConfigureAwait(false);
-                    var status0 = (int)response.StatusCode;
+                    var statusCode = (int)response.StatusCode;
                     // Only 429, 408 and 5xx are retried; any Retry-After header supplies the
                     // delay.
-                    if (status0 == 429 || status0 == 408 || status0 is >= 500 and <= 599)
+                    if (statusCode == 429 || statusCode == 408 || statusCode is >= 500 and <= 599)
                     {
-                        throw new TransientDownloadException($"更新服务器暂时不可用（HTTP {status0}）。",
+                        throw new TransientDownloadException($"更新服务器暂时不可用（HTTP {statusCode}）。",
                             RetryAfter(response));
                     }
                     // Any other status, such as 404 or 416, is final and is not retried.
-                    if (status0 != 200 && status0 != 206)
+                    if (statusCode != 200 && statusCode != 206)
                     {
-                        throw new InvalidDataException($"更新服务器返回 HTTP {status0}；请稍后检查更新地址。");
+                        throw new InvalidDataException($"更新服务器返回 HTTP {statusCode}；请稍后检查更新地址。");
                     }
                     if (response.Content is null)
                     {
@@ -171,17 +171,17 @@ public sealed class UpdateDownloader
                     {
                         throw new InvalidDataException("服务器对更新包使用了不支持的内容编码，已停止下载。");
                     }
-                    if (status0 == 206)
+                    if (statusCode == 206)
                     {
-                        var expectedRange = response.Content.Headers.ContentRange;
+                        var contentRange = response.Content.Headers.ContentRange;
                         // A 206 must cover exactly offset through size-1 of a size-byte resource;
                         // for size 1000 and offset 400 only Content-Range bytes 400-999/1000
                         // passes. A 206 at offset 0 fails as well, since no Range header was sent.
-                        if (offset == 0 || expectedRange == null || !expectedRange.HasRange ||
-                            !expectedRange.HasLength ||
-                            !string.Equals(expectedRange.Unit, "bytes", StringComparison.OrdinalIgnoreCase) ||
-                            expectedRange.From != offset || expectedRange.To != size - 1 ||
-                            expectedRange.Length != size)
+                        if (offset == 0 || contentRange == null || !contentRange.HasRange ||
+                            !contentRange.HasLength ||
+                            !string.Equals(contentRange.Unit, "bytes", StringComparison.OrdinalIgnoreCase) ||
+                            contentRange.From != offset || contentRange.To != size - 1 ||
+                            contentRange.Length != size)
                         {
                             throw new InvalidDataException("服务器的续传范围与暂存文件不一致，已停止下载并保留已有部分。");
                         }
@@ -197,7 +197,7 @@ public sealed class UpdateDownloader
                         status?.Report("服务器不支持续传，正在安全地从头下载…");
                     }
                     // A 200 always restarts at byte zero, while a 206 continues at the offset.
-                    var start = status0 == 200 ? 0L : offset;
+                    var start = statusCode == 200 ? 0L : offset;
                     var contentLength = response.Content.Headers.ContentLength;
                     // Content-Length is optional, but when present it must equal the remaining
                     // bytes, 600 in the example above.
@@ -367,9 +367,9 @@ public sealed class UpdateDownloader
         // downloader also refuses any encoded content.
         // A handler that has sent a request refuses every property change, so one that
         // already has redirects off is left untouched.
-        if (handler is HttpClientHandler { AllowAutoRedirect: true } client)
+        if (handler is HttpClientHandler { AllowAutoRedirect: true } clientHandler)
         {
-            client.AllowAutoRedirect = false;
+            clientHandler.AllowAutoRedirect = false;
         }
         var ownsHandler = handler is null;
         handler ??= new HttpClientHandler
