@@ -256,7 +256,6 @@ public sealed class BackupService
             CheckPosition(positions, folder.PageId, folder.Position);
             folders.Add(folder.Id, folder);
         }
-        var aliasProperty = typeof(LauncherItem).GetProperty("SearchAliases");
         foreach (var item in data.Items)
         {
             if (item is null || item.Id == Guid.Empty || !ids.Add(item.Id) || !pageIds.Contains(item.PageId) || !Enum.IsDefined(typeof(LauncherItemKind), item.Kind)) throw Invalid("应用标识、类型或所属页面无效。");
@@ -264,12 +263,12 @@ public sealed class BackupService
             CheckPosition(positions, item.FolderId ?? item.PageId, item.Position);
             CheckString(item.Name, 1024);
             foreach (var value in new[] { item.SourcePath, item.ShortcutPath, item.Target, item.Arguments, item.WorkingDirectory, item.IconPath }) CheckString(value, 32768);
-            if (aliasProperty?.GetValue(item) is List<string> aliases)
+            if (item.SearchAliases is List<string> aliases)
             {
                 if (aliases.Count > 64) throw Invalid("搜索别名列表无效。");
                 foreach (var alias in aliases) CheckString(alias, 256);
             }
-            else if (aliasProperty is not null) throw Invalid("搜索别名列表无效。");
+            else throw Invalid("搜索别名列表无效。");
         }
         var settings = data.Settings;
         if (!Enum.IsDefined(typeof(DockEdge), settings.DockEdge) || !ValidRatio(settings.OrbLeftRatio) || !ValidRatio(settings.OrbTopRatio)) throw Invalid("悬浮球设置无效。");

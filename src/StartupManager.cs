@@ -18,8 +18,7 @@ internal static class StartupManager
         using var key = Registry.CurrentUser.CreateSubKey(KeyPath)!;
         if (enabled)
         {
-            string executable = Compatibility.ExecutablePath;
-            key.SetValue(ValueName, $"\"{executable}\"");
+            key.SetValue(ValueName, $"\"{Compatibility.ExecutablePath}\"");
         }
         else
         {

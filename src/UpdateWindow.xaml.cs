@@ -27,8 +27,7 @@ public partial class UpdateWindow : Window
     {
         InitializeComponent();
         _result = result;
-        var available = result.AvailableVersion;
-        VersionText.Text = "V" + Compatibility.FormatVersion(result.CurrentVersion) + "  →  V" + Compatibility.FormatVersion(available);
+        VersionText.Text = "V" + Compatibility.FormatVersion(result.CurrentVersion) + "  →  V" + Compatibility.FormatVersion(result.AvailableVersion);
         foreach (var note in result.Manifest?.ReleaseNotes ?? [])
             AddReleaseNote(note);
         // Falls back to one generic note when the manifest is missing or lists none, so the panel
